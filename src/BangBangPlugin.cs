@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using UnityEngine;
 

@@ -3,11 +3,8 @@ using System.Collections;
 using System.Linq;
 using UnityEngine;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
 
 namespace BangBangMod
 {
@@ -798,7 +795,7 @@ namespace BangBangMod
             }
 
             // The raid manager is told this is not a victory before the object is destroyed.
-            WildHuntRaidManager.NotifyBossVanishedOrDied(isVictory: false);
+            WildHuntRaidManager.NotifyBossVanishedOrDied(killedByPlayer: false);
             // A networked object is removed through ZNetScene so the removal reaches every peer. A
             // plain Destroy is used only without a valid view.
             if (m_nview != null && m_nview.IsValid())
