@@ -37,6 +37,10 @@ namespace BangBangExample
                     string alpha = img.color.a < 1f ? ", alpha " + img.color.a.ToString("F2", CultureInfo.InvariantCulture) : "";
                     sb.Append($" [image: {sprite}{alpha}]");
                 }
+                else if (c is AspectRatioFitter fitter)
+                {
+                    sb.Append(" [aspect " + fitter.aspectRatio.ToString("F2", CultureInfo.InvariantCulture) + "]");
+                }
                 else if (c is TMP_Text text)
                 {
                     sb.Append($" \"{text.text}\"");
