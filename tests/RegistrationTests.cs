@@ -64,6 +64,34 @@ namespace BangBangTests
             Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt16, quad.indexFormat);
             Assert.Null(WildHuntAssets.LoadEmbeddedMesh("NoSuchMesh.bin.gz", "Mesh_None"));
             Assert.Contains("Missing embedded mesh resource: NoSuchMesh.bin.gz", game.Output.ToString());
+
+            var harmony = new HarmonyLib.Harmony("tests.bigmesh");
+            harmony.Patch(typeof(WildHuntAssets).GetMethod(nameof(WildHuntAssets.ReadEmbeddedBytes)),
+                prefix: new HarmonyLib.HarmonyMethod(typeof(RegistrationTests), nameof(BigMeshBytes)));
+            try
+            {
+                Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt16, WildHuntAssets.LoadEmbeddedMesh("65000", "Mesh_Big").indexFormat);
+                Mesh big = WildHuntAssets.LoadEmbeddedMesh("65536", "Mesh_Big");
+                Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt32, big.indexFormat);
+                Assert.Equal(65536, big.vertices.Length);
+                Assert.Equal(65535, big.triangles[2]);
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
+        }
+
+        // A mesh of that many vertices with one triangle on its last three.
+        private static bool BigMeshBytes(string resourceName, ref byte[] __result)
+        {
+            if (!uint.TryParse(resourceName, out uint verts)) return true;
+            var raw = new MemoryStream();
+            var w = new BinaryWriter(raw);
+            w.Write(verts); w.Write(3u);
+            w.Write(new byte[verts * 32]);
+            w.Write(verts - 3); w.Write(verts - 2); w.Write(verts - 1);
+            var gz = new MemoryStream();
+            using (var zip = new GZipStream(gz, CompressionLevel.Fastest)) zip.Write(raw.ToArray());
+            __result = gz.ToArray();
+            return false;
         }
 
         [Fact]
