@@ -120,11 +120,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     [Serializable]
-    public class ItemSet
-    {
-        public string m_name = "";
-        public GameObject[] m_items = new GameObject[0];
-    }
+    public class ItemSet { }
 
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
@@ -215,9 +211,6 @@ public class BaseAI : MonoBehaviour
         m_alerted = true;
         m_alertedEffects?.Create(transform.position, transform.rotation);
     }
-
-    /// <summary>Stand-in extra.</summary>
-    public bool IsAlerted() => m_alerted;
 
     // A hit alerts the AI toward the attacker.
     internal virtual void OnDamaged(Character attacker) => Alert();

@@ -19,7 +19,7 @@ public static class GamePrefabs
         get { Build(); return s_prefabs.Values.Where(p => p != null).ToList(); }
     }
 
-    // Built on first use, and again after the engine was reset (the container is then destroyed).
+    // Built on first use, and again if the container is gone.
     private static void Build()
     {
         if (s_root != null) return;
@@ -45,15 +45,25 @@ public static class GamePrefabs
         BuildSkeleton(creature);
         BuildDeer(creature);
 
-        GameObject player = Make("Player", "character");
-        player.AddComponent<ZNetView>();
-        player.AddComponent<Rigidbody>();
-        Capsule(player);
+        GameObject player = Creature("Player");
         Player p = player.AddComponent<Player>();
         p.m_name = "Player";
         p.m_faction = Character.Faction.Players;
         p.m_health = 300f;
         p.m_runSpeed = 7f;
+    }
+
+    // A creature's root: on the character layer, networked, with a body and a capsule.
+    private static GameObject Creature(string name)
+    {
+        GameObject go = Make(name, "character");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        CapsuleCollider c = go.AddComponent<CapsuleCollider>();
+        c.radius = 0.4f;
+        c.height = 1.8f;
+        c.center = new Vector3(0f, 0.9f, 0f);
+        return go;
     }
 
     private static GameObject Make(string name, string layer = "Default")
@@ -74,14 +84,6 @@ public static class GamePrefabs
 
     private static EffectList Effects(params string[] names)
         => new EffectList { m_effectPrefabs = names.Select(n => new EffectList.EffectData { m_prefab = s_prefabs[n], m_enabled = true }).ToArray() };
-
-    private static void Capsule(GameObject go)
-    {
-        CapsuleCollider c = go.AddComponent<CapsuleCollider>();
-        c.radius = 0.4f;
-        c.height = 1.8f;
-        c.center = new Vector3(0f, 0.9f, 0f);
-    }
 
     private static Mesh Quad(string name, float w, float h)
     {
@@ -127,10 +129,7 @@ public static class GamePrefabs
 
     private static void BuildSkeleton(Material mat)
     {
-        GameObject go = Make("Skeleton", "character");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        Capsule(go);
+        GameObject go = Creature("Skeleton");
         Humanoid h = go.AddComponent<Humanoid>();
         h.m_name = "$enemy_skeleton";
         h.m_group = "skeletons";
@@ -181,10 +180,7 @@ public static class GamePrefabs
 
     private static void BuildDeer(Material mat)
     {
-        GameObject go = Make("Deer", "character");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        Capsule(go);
+        GameObject go = Creature("Deer");
         Character c = go.AddComponent<Character>();
         c.m_name = "$enemy_deer";
         c.m_faction = Character.Faction.AnimalsVeg;

@@ -29,12 +29,8 @@ public class ZDO
 
     public bool GetBool(string name, bool defaultValue) => Get(name, defaultValue);
     public float GetFloat(string name, float defaultValue) => Get(name, defaultValue);
-    public int GetInt(string name, int defaultValue) => Get(name, defaultValue);
-    public string GetString(string name, string defaultValue) => Get(name, defaultValue);
     public void Set(string name, bool value) => m_values[name] = value;
     public void Set(string name, float value) => m_values[name] = value;
-    public void Set(string name, int value) => m_values[name] = value;
-    public void Set(string name, string value) => m_values[name] = value;
 }
 
 public class ZNetView : MonoBehaviour

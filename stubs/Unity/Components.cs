@@ -57,8 +57,6 @@ namespace UnityEngine
             set => Array.Resize(ref m_positions, Math.Max(0, value));
         }
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < m_positions.Length) m_positions[index] = position; }
-        /// <summary>Stand-in extra: reads a point back.</summary>
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_positions.Length ? m_positions[index] : Vector3.zero;
     }
 
     public sealed class MeshFilter : Component
@@ -298,7 +296,6 @@ namespace UnityEngine
             foreach (var p in s_layers) if (p.Value == layerName) return p.Key;
             return -1;
         }
-        public static string LayerToName(int layer) => s_layers.TryGetValue(layer, out var n) ? n : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -363,20 +360,12 @@ namespace UnityEngine
         public void SetTrigger(string name) => Console.WriteLine($"[Anim] {gameObject.name}: trigger {name}");
     }
 
-    public sealed class ParticleSystem : Component
-    {
-        [NonSerialized] private bool m_playing;
-        public bool isPlaying => m_playing;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
-    }
+    public sealed class ParticleSystem : Component { }
 
     public sealed class Canvas : Behaviour { }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }

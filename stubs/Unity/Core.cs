@@ -106,13 +106,11 @@ namespace UnityEngine
         private bool m_activeSelf = true;
 
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)m_components[0];
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -122,7 +120,7 @@ namespace UnityEngine
 
         internal GameObject(GameObject src, Dictionary<object, object> map)
         {
-            name = src.name; layer = src.layer; tag = src.tag; m_activeSelf = src.m_activeSelf;
+            name = src.name; layer = src.layer; m_activeSelf = src.m_activeSelf;
             map[src] = this;
             foreach (var c in src.m_components)
             {
@@ -162,7 +160,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => (T)(object)m_components.FirstOrDefault(c => c is T && !c.m_destroyed);
-        public Component GetComponent(Type t) => m_components.FirstOrDefault(c => t.IsInstanceOfType(c) && !c.m_destroyed);
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -205,7 +202,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public new string name { get => m_gameObject.name; set => m_gameObject.name = value; }
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -225,7 +221,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
     }
 
     public class YieldInstruction { }
@@ -256,9 +251,7 @@ namespace UnityEngine
 
         internal IEnumerable<Transform> Children => m_children;
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
-        public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public Transform root => m_parent == null ? this : m_parent.root;
         public Transform parent { get => m_parent; set => SetParent(value, true); }
 
         public Vector3 position
@@ -421,13 +414,6 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - 1e-4f; t += frameTime) RunFrame(frameTime);
         }
 
-        /// <summary>Destroys every object and clears the loop, as a new session of the engine.</summary>
-        public static void Reset()
-        {
-            foreach (var go in s_objects.ToList()) if (go.transform.parent == null) DestroyNow(go);
-            s_objects.Clear(); s_coroutines.Clear(); s_destroys.Clear();
-            Time.time = 0f; Time.frameCount = 0; s_fixedAccumulator = 0f;
-        }
 
         private static void ForEachBehaviour(Action<MonoBehaviour> action)
         {
@@ -475,11 +461,6 @@ namespace UnityEngine
             s_coroutines.Add(co);
             Step(co);
             return co;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var co in s_coroutines) if (co.m_owner == owner) co.m_done = true;
         }
 
         private static void StepIfDue(Coroutine co)

@@ -40,12 +40,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
 
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-        {
-            float n2 = Dot(planeNormal, planeNormal);
-            return n2 < Mathf.Epsilon ? vector : vector - planeNormal * (Dot(vector, planeNormal) / n2);
-        }
-
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -205,7 +199,6 @@ namespace UnityEngine
             Abs(target - current) <= maxDelta ? target : current + System.Math.Sign(target - current) * maxDelta;
         public static float Pow(float f, float p) => (float)System.Math.Pow(f, p);
         public static float Sqrt(float f) => (float)System.Math.Sqrt(f);
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
     public struct Color
@@ -240,7 +233,6 @@ namespace UnityEngine
             return System.Environment.TickCount ^ (int)System.DateTime.UtcNow.Ticks;
         }
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
         // Inclusive of both 0 and 1, as in Unity.
         public static float value => _rng.Next(0, (1 << 24) + 1) / (float)(1 << 24);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;

@@ -24,7 +24,7 @@ namespace UnityEngine.Networking
             if (m_sent) throw new InvalidOperationException("UnityWebRequest has already been sent; its URL cannot be changed");
             m_sent = true;
             Run();
-            return new UnityWebRequestAsyncOperation(this);
+            return new UnityWebRequestAsyncOperation();
         }
 
         void Run()
@@ -56,8 +56,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; isDone = true; }
-        public UnityWebRequest webRequest { get; }
+        internal UnityWebRequestAsyncOperation() { isDone = true; }
     }
 
     public static class UnityWebRequestMultimedia
@@ -78,11 +77,6 @@ namespace UnityEngine.Networking
     {
         public static AudioClip Decode(byte[] bytes, AudioType type, string name)
         {
-            if (type == AudioType.UNKNOWN)
-            {
-                string magic = bytes.Length >= 4 ? Encoding.ASCII.GetString(bytes, 0, 4) : "";
-                type = magic == "RIFF" ? AudioType.WAV : magic == "OggS" ? AudioType.OGGVORBIS : AudioType.MPEG;
-            }
             float[] data; int channels, rate;
             if (type == AudioType.WAV) DecodeWav(bytes, out data, out channels, out rate);
             else if (type == AudioType.MPEG) DecodeMp3(bytes, out data, out channels, out rate);
