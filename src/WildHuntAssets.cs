@@ -40,7 +40,8 @@ namespace BangBangMod
                 byte[] data = null;
                 // Location is empty for an assembly loaded from bytes, which skips the on-disk
                 // lookup.
-                string dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string dllPath = Assembly.GetExecutingAssembly().Location;
+                string dllDir = string.IsNullOrEmpty(dllPath) ? null : Path.GetDirectoryName(dllPath);
                 if (!string.IsNullOrEmpty(dllDir))
                 {
                     string pngPath = Path.Combine(dllDir, "WildHuntCover.png");
@@ -488,7 +489,8 @@ namespace BangBangMod
 
             try
             {
-                string dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string dllPath = Assembly.GetExecutingAssembly().Location;
+                string dllDir = string.IsNullOrEmpty(dllPath) ? null : Path.GetDirectoryName(dllPath);
                 // Fall back to the BepInEx plugin folder when the assembly has no file location.
                 if (string.IsNullOrEmpty(dllDir))
                 {
