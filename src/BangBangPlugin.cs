@@ -184,9 +184,9 @@ namespace BangBangMod
         /// </summary>
         private void RegisterLocalizations()
         {
-            var locTracker = LocalizationManager.Instance.GetLocalization();
+            var localization = LocalizationManager.Instance.GetLocalization();
             string ru = "Russian";
-            locTracker.AddTranslation(ru, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation(ru, new System.Collections.Generic.Dictionary<string, string>
             {
                 { "enemy_wildhunt_deerboss", "Олень в пальто с Револьвером и Катаной!" },
                 { "msg_wildhunt_start", "Дикая охота" },
@@ -195,7 +195,7 @@ namespace BangBangMod
             });
 
             string en = "English";
-            locTracker.AddTranslation(en, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation(en, new System.Collections.Generic.Dictionary<string, string>
             {
                 { "enemy_wildhunt_deerboss", "Deer in a Coat with Revolver and Katana!" },
                 { "msg_wildhunt_start", "Wild Hunt" },

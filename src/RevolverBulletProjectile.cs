@@ -49,8 +49,8 @@ namespace BangBangMod
             GameObject boltCore = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             // The primitive is created on the Default layer, which is in the hit mask. Keeping its
             // collider would let the bullet's own sweep hit its visual.
-            Collider cap = boltCore.GetComponent<Collider>();
-            if (cap != null) UnityEngine.Object.Destroy(cap);
+            Collider boltCollider = boltCore.GetComponent<Collider>();
+            if (boltCollider != null) UnityEngine.Object.Destroy(boltCollider);
 
             boltCore.transform.SetParent(transform, false);
             // The model is stretched along local Z. Update only changes position, so it lines up

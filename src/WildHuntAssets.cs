@@ -385,12 +385,12 @@ namespace BangBangMod
                     // triangles, so it must be a multiple of 3. Example: 100 vertices put the
                     // indices at byte 8 + 1200 + 1200 + 800 = 3208.
                     uint vertCount = br.ReadUInt32();
-                    uint triCount = br.ReadUInt32();
+                    uint indexCount = br.ReadUInt32();
 
                     Vector3[] vertices = new Vector3[vertCount];
                     Vector3[] normals = new Vector3[vertCount];
                     Vector2[] uv = new Vector2[vertCount];
-                    int[] tris = new int[triCount];
+                    int[] tris = new int[indexCount];
 
                     for (int i = 0; i < vertCount; i++)
                         vertices[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
@@ -398,7 +398,7 @@ namespace BangBangMod
                         normals[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                     for (int i = 0; i < vertCount; i++)
                         uv[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
-                    for (int i = 0; i < triCount; i++)
+                    for (int i = 0; i < indexCount; i++)
                         tris[i] = (int)br.ReadUInt32();
 
                     Mesh mesh = new Mesh();

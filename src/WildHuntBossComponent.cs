@@ -91,37 +91,37 @@ namespace BangBangMod
             Material pbr = WildHuntAssets.BossPbrMaterial;
             if (pbr == null) return;
 
-            // Disable default Odin monster models so ONLY your custom 3D parts show
-            SkinnedMeshRenderer[] odinRanges = GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            // Disable the donor's default models so only the custom 3D parts show
+            SkinnedMeshRenderer[] skinnedRenderers = GetComponentsInChildren<SkinnedMeshRenderer>(true);
             // Passing true includes inactive children, so renderers and effects that get enabled
             // later are hidden too.
-            for (int i = 0; i < odinRanges.Length; i++)
+            for (int i = 0; i < skinnedRenderers.Length; i++)
             {
-                if (odinRanges[i] != null) odinRanges[i].enabled = false;
+                if (skinnedRenderers[i] != null) skinnedRenderers[i].enabled = false;
             }
-            ParticleSystem[] odinSe = GetComponentsInChildren<ParticleSystem>(true);
-            for (int i = 0; i < odinSe.Length; i++)
+            ParticleSystem[] donorParticles = GetComponentsInChildren<ParticleSystem>(true);
+            for (int i = 0; i < donorParticles.Length; i++)
             {
-                if (odinSe[i] != null) odinSe[i].gameObject.SetActive(false);
+                if (donorParticles[i] != null) donorParticles[i].gameObject.SetActive(false);
             }
 
-            Animator daveAnim = GetComponentInChildren<Animator>(true);
+            Animator animator = GetComponentInChildren<Animator>(true);
 
             // Explicitly resolve true Mixamo skeletal bones via Unity Humanoid mapping (respects bind-pose orientation and spacing)
-            Transform hips = FindRigBone(daveAnim, HumanBodyBones.Hips,      new string[]{"Hips", "Pelvis", "root"});
-            Transform spine = FindRigBone(daveAnim, HumanBodyBones.Spine,     new string[]{"Spine1", "Spine", "Spine2", "Chest"});
-            Transform head = FindRigBone(daveAnim, HumanBodyBones.Head,      new string[]{"Head", "head"});
+            Transform hips = FindRigBone(animator, HumanBodyBones.Hips,      new string[]{"Hips", "Pelvis", "root"});
+            Transform spine = FindRigBone(animator, HumanBodyBones.Spine,     new string[]{"Spine1", "Spine", "Spine2", "Chest"});
+            Transform head = FindRigBone(animator, HumanBodyBones.Head,      new string[]{"Head", "head"});
             
-            Transform lArm = FindRigBone(daveAnim, HumanBodyBones.LeftUpperArm,  new string[]{"LeftArm", "L_UpperArm", "LeftUpperArm"});
-            Transform lFore = FindRigBone(daveAnim, HumanBodyBones.LeftLowerArm,  new string[]{"LeftForeArm", "L_ForeArm", "LeftLowerArm"});
-            Transform lHand = FindRigBone(daveAnim, HumanBodyBones.LeftHand,      new string[]{"LeftHand", "L_Hand"});
+            Transform lArm = FindRigBone(animator, HumanBodyBones.LeftUpperArm,  new string[]{"LeftArm", "L_UpperArm", "LeftUpperArm"});
+            Transform lFore = FindRigBone(animator, HumanBodyBones.LeftLowerArm,  new string[]{"LeftForeArm", "L_ForeArm", "LeftLowerArm"});
+            Transform lHand = FindRigBone(animator, HumanBodyBones.LeftHand,      new string[]{"LeftHand", "L_Hand"});
             
-            Transform rArm = FindRigBone(daveAnim, HumanBodyBones.RightUpperArm, new string[]{"RightArm", "R_UpperArm", "RightUpperArm"});
-            Transform rFore = FindRigBone(daveAnim, HumanBodyBones.RightLowerArm, new string[]{"RightForeArm", "R_ForeArm", "RightLowerArm"});
-            Transform rHand = FindRigBone(daveAnim, HumanBodyBones.RightHand,     new string[]{"RightHand", "R_Hand"});
+            Transform rArm = FindRigBone(animator, HumanBodyBones.RightUpperArm, new string[]{"RightArm", "R_UpperArm", "RightUpperArm"});
+            Transform rFore = FindRigBone(animator, HumanBodyBones.RightLowerArm, new string[]{"RightForeArm", "R_ForeArm", "RightLowerArm"});
+            Transform rHand = FindRigBone(animator, HumanBodyBones.RightHand,     new string[]{"RightHand", "R_Hand"});
             
-            Transform lCalf = FindRigBone(daveAnim, HumanBodyBones.LeftLowerLeg,  new string[]{"LeftLeg", "L_Calf", "LeftLowerLeg"});
-            Transform rCalf = FindRigBone(daveAnim, HumanBodyBones.RightLowerLeg, new string[]{"RightLeg", "R_Calf", "RightLowerLeg"});
+            Transform lCalf = FindRigBone(animator, HumanBodyBones.LeftLowerLeg,  new string[]{"LeftLeg", "L_Calf", "LeftLowerLeg"});
+            Transform rCalf = FindRigBone(animator, HumanBodyBones.RightLowerLeg, new string[]{"RightLeg", "R_Calf", "RightLowerLeg"});
 
             m_hipsBone = hips;
             m_spineBone = spine;

@@ -31,10 +31,10 @@ namespace BangBangMod
             Humanoid hum = s_attackCharField.GetValue(__instance) as Humanoid;
             if (hum == null) return;
 
-            WildHuntBossComponent refBoss = hum.GetComponent<WildHuntBossComponent>();
-            if (refBoss != null)
+            WildHuntBossComponent bossComp = hum.GetComponent<WildHuntBossComponent>();
+            if (bossComp != null)
             {
-                ___m_damageMultiplier *= refBoss.CurrentDamageMultiplier;
+                ___m_damageMultiplier *= bossComp.CurrentDamageMultiplier;
                 // Звучит испепеляющий лязг и визг металлической стали катаны Хэлблейда!
                 WildHuntBossComponent.PlayLoudSlashSfx(hum.transform.position + Vector3.up * 1.4f);
             }
