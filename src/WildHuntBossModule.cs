@@ -212,7 +212,7 @@ namespace BangBangMod
             {
                 humanoid.m_name = "$enemy_wildhunt_deerboss";
                 humanoid.m_boss = true;
-                humanoid.m_bossEvent = "wild_hunt";
+                humanoid.m_bossEvent = WildHuntRaidManager.EventName;
                 humanoid.m_faction = Character.Faction.Boss;
                 humanoid.m_group = "WildHunt";
 

@@ -316,7 +316,7 @@ namespace BangBangMod
             hunt.m_startMessage = "$msg_wildhunt_start";
             hunt.m_endMessage = "$msg_wildhunt_end";
 
-            hunt.m_forceMusic = "WildHuntBossMusic";
+            hunt.m_forceMusic = WildHuntMusicController.MusicTrackName;
             hunt.m_forceEnvironment = "Misty";
             // The list is empty because the boss is spawned by this code, not by event spawners.
             hunt.m_spawn = new List<SpawnSystem.SpawnData>();
@@ -491,7 +491,7 @@ namespace BangBangMod
                 }
             }
 
-            GameObject bossPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("WildHuntDeerBoss") : null;
+            GameObject bossPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(WildHuntBossModule.BossPrefabName) : null;
             if (bossPrefab == null)
             {
                 if (BangBangPlugin.ModLogger != null)
