@@ -185,8 +185,7 @@ namespace BangBangMod
         private void RegisterLocalizations()
         {
             var localization = LocalizationManager.Instance.GetLocalization();
-            string ru = "Russian";
-            localization.AddTranslation(ru, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation("Russian", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "enemy_wildhunt_deerboss", "Олень в пальто с Револьвером и Катаной!" },
                 { "msg_wildhunt_start", "Дикая охота" },
@@ -194,8 +193,7 @@ namespace BangBangMod
                 { "msg_wildhunt_victory", "Олень в пальто повержен... до следующей ночи!" }
             });
 
-            string en = "English";
-            localization.AddTranslation(en, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation("English", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "enemy_wildhunt_deerboss", "Deer in a Coat with Revolver and Katana!" },
                 { "msg_wildhunt_start", "Wild Hunt" },

@@ -35,8 +35,7 @@ namespace BangBangMod
 
             // The mask includes the character and hitbox layers so the sweep can find creatures as
             // well as terrain and building pieces.
-            int defaultMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "character", "character_net", "character_ghost", "hitbox", "character_noenv");
-            this.m_hitMask = defaultMask;
+            this.m_hitMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "character", "character_net", "character_ghost", "hitbox", "character_noenv");
 
             BuildBulletTracerVisual();
         }

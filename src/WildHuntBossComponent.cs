@@ -151,8 +151,7 @@ namespace BangBangMod
                     // the spine. For example, with hips at 1.0, head at 1.7 and spine at 1.2, this
                     // gives 1.392 - 1.2 = 0.192. It falls back to -0.06 if hips or head are
                     // missing.
-                    float calcBustY = Mathf.Lerp(hips.position.y, head.position.y, 0.56f);
-                    bustY = calcBustY - spine.position.y;
+                    bustY = Mathf.Lerp(hips.position.y, head.position.y, 0.56f) - spine.position.y;
                 }
                 AttachWorldSizedPart(spine, "WildHunt_CoatTorso", WildHuntAssets.TrenchTorsoMesh, pbr, new Vector3(0, bustY, 0), Quaternion.identity, 1.22f);
             }
@@ -294,7 +293,7 @@ namespace BangBangMod
                 if (boneDir.sqrMagnitude > 0.0004f)
                 {
                     // FromToRotation(from, to) calculates TRUE mathematical shortest-arc rotation via quaternion axis-angle geometric algebra
-                    Vector3 targetDir = (endBone.position - startBone.position).normalized;
+                    Vector3 targetDir = boneDir.normalized;
                     go.transform.rotation = Quaternion.FromToRotation(Vector3.up, targetDir);
                 }
                 else
@@ -628,8 +627,7 @@ namespace BangBangMod
                     toTarget.Normalize();
 
                     // Shoulder adjustment
-                    Vector3 shoulderToElbowWorld = (m_rForeArmBone.position - m_rUpperArmBone.position);
-                    Vector3 shoulderToElbowDir = shoulderToElbowWorld.normalized;
+                    Vector3 shoulderToElbowDir = (m_rForeArmBone.position - m_rUpperArmBone.position).normalized;
                     // A normalized near-zero vector comes back as zero, so this test skips bones
                     // that sit on top of each other.
                     if (shoulderToElbowDir.sqrMagnitude > 0.01f)
@@ -638,8 +636,7 @@ namespace BangBangMod
                     }
 
                     // Forearm adjustment
-                    Vector3 elbowToHandWorld = (m_rHandBone.position - m_rForeArmBone.position);
-                    Vector3 elbowToHandDir = elbowToHandWorld.normalized;
+                    Vector3 elbowToHandDir = (m_rHandBone.position - m_rForeArmBone.position).normalized;
                     if (elbowToHandDir.sqrMagnitude > 0.01f)
                     {
                         m_rForeArmBone.rotation = Quaternion.FromToRotation(elbowToHandDir, toTarget) * m_rForeArmBone.rotation;
@@ -654,7 +651,7 @@ namespace BangBangMod
                 Vector3 recoilVec = (m_aimTargetWorldPos - m_rHandBone.position);
                 if (m_aimPoseHoldTimer > 0f && recoilVec.sqrMagnitude > 0.1f)
                 {
-                    gripForward = (m_aimTargetWorldPos - m_rHandBone.position).normalized;
+                    gripForward = recoilVec.normalized;
                 }
                 else if (m_rForeArmBone != null && (m_rHandBone.position - m_rForeArmBone.position).sqrMagnitude > 0.0004f)
                 {
@@ -688,9 +685,8 @@ namespace BangBangMod
                     Vector3 lForearmVec = (m_lHandBone.position - m_lForeArmBone.position);
                     if (lForearmVec.sqrMagnitude > 0.0004f)
                     {
-                        Vector3 lForearmDir = (m_lHandBone.position - m_lForeArmBone.position).normalized;
-                        Vector3 hilt2hand = Vector3.Cross(lForearmDir, -base.transform.right);
-                        Vector3 tiltInward = hilt2hand.normalized;
+                        Vector3 lForearmDir = lForearmVec.normalized;
+                        Vector3 tiltInward = Vector3.Cross(lForearmDir, -base.transform.right).normalized;
                         // Flipping keeps the cross product on the upper side, so the blade never
                         // flips upside down as the forearm swings.
                         if (tiltInward.y < 0f) tiltInward = -tiltInward; // Force upward grip

@@ -189,8 +189,7 @@ namespace BangBangMod
 
             if (m_fadeAlpha > 0.001f)
             {
-                float playerTargetVolume = BangBangPlugin.BossMusicVolume.Value;
-                playerTargetVolume = Mathf.Clamp(playerTargetVolume, 0f, 1.5f);
+                float playerTargetVolume = Mathf.Clamp(BangBangPlugin.BossMusicVolume.Value, 0f, 1.5f);
                 // While paused the music plays at 35%, so volume 1 at full fade gives 0.35.
                 float pauseMult = Game.IsPaused() ? 0.35f : 1f;
                 m_bossAudioSource.volume = m_fadeAlpha * playerTargetVolume * pauseMult;
@@ -203,8 +202,7 @@ namespace BangBangMod
                     // through the forced event track.
                     if (vanillaSource != null && vanillaSource.clip != clipToPlay)
                     {
-                        float origVanillaVol = vanillaSource.volume;
-                        vanillaSource.volume = origVanillaVol * (1f - m_fadeAlpha);
+                        vanillaSource.volume *= 1f - m_fadeAlpha;
                     }
                 }
             }
@@ -611,10 +609,7 @@ namespace BangBangMod
                     return;
                 }
 
-                int tier;
-                float health;
-                float mult;
-                WildHuntBossComponent.CalculateProgressionTier(out tier, out health, out mult);
+                WildHuntBossComponent.CalculateProgressionTier(out int tier, out float health, out float mult);
 
                 StartWildHuntAtPosition(RandEventSystem.instance, Player.m_localPlayer.transform.position, true);
                 args.Context.AddString($"[BangBang] Началась 'Дикая охота'! Призван Олень в пальто (Тир боссов: {tier}, HP: {health:F0}, Множитель урона: x{mult:F2})");
