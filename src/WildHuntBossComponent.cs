@@ -292,7 +292,7 @@ namespace BangBangMod
                 // direction, so the part points straight down the character instead.
                 if (boneDir.sqrMagnitude > 0.0004f)
                 {
-                    // FromToRotation(from, to) calculates TRUE mathematical shortest-arc rotation via quaternion axis-angle geometric algebra
+                    // Turn the part's up axis onto the bone direction
                     Vector3 targetDir = boneDir.normalized;
                     go.transform.rotation = Quaternion.FromToRotation(Vector3.up, targetDir);
                 }
@@ -644,7 +644,7 @@ namespace BangBangMod
                 }
             }
 
-            // Phase B: Dynamically attach revolver directly to the actual spatial position of hand bone muscle
+            // Phase B: Place the revolver at the hand bone
             if (m_revolverTransform != null && m_rHandBone != null)
             {
                 Vector3 gripForward;
@@ -717,7 +717,7 @@ namespace BangBangMod
             Vector3 normalized = dashDir.normalized;
             transform.rotation = Quaternion.LookRotation(normalized, Vector3.up);
 
-            // Play Huge Loud Megalodon-style Thunderous Woosh at burst start
+            // Slash sound at the start of the dash
             if (WildHuntAssets.KatanaSlashClip != null)
             {
                 PlayLoudSlashSfx(transform.position + Vector3.up * 1.4f);

@@ -30,7 +30,7 @@ namespace BangBangMod
             {
                 Shader foundShader = FindVanillaShader();
 
-                // 1. Load 3D Asset Bundles
+                // 1. Load the embedded meshes, material and sounds
                 WildHuntAssets.Ensure3DAssetsLoaded(foundShader);
 
                 // 2. Cache vanilla effects for visuals and sounds
@@ -316,7 +316,7 @@ namespace BangBangMod
                 charDrop = bossPrefab.AddComponent<CharacterDrop>();
             }
 
-            charDrop.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>();
+            charDrop.m_drops = new List<CharacterDrop.Drop>();
             // A chance of 1.0 means every drop in this list always rolls. A missing item prefab
             // removes only that entry.
             AddLootDrop(charDrop.m_drops, "DeerHide", 2, 5, 1.0f);
