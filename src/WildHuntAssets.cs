@@ -161,7 +161,7 @@ namespace BangBangMod
             float[] data = new float[count];
             // A fixed seed makes the noise, and so the clip, identical on every load.
             System.Random rng = new System.Random(0x0165);
-            float pinkState = 0.0f;
+            float lpfState = 0.0f;
 
             for (int i = 0; i < count; i++)
             {
@@ -178,9 +178,9 @@ namespace BangBangMod
                 // The one-pole low-pass coefficient falls from 0.36 toward 0.04, so the noise tail
                 // gets duller as it decays.
                 float coeff = Mathf.Clamp01(0.32f * Mathf.Exp(-t * 4.5f) + 0.04f);
-                pinkState += coeff * (whiteNoise - pinkState);
+                lpfState += coeff * (whiteNoise - lpfState);
                 float env3 = Mathf.Exp(-t * 5.8f);
-                float s3 = pinkState * env3 * 1.45f;
+                float s3 = lpfState * env3 * 1.45f;
 
                 float env4 = Mathf.Exp(-t * 55.0f);
                 float crack = Mathf.Sin(2.0f * Mathf.PI * 2380.0f * t) * env4 * 0.14f;
